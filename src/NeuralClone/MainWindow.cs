@@ -40,18 +40,18 @@ namespace NeuralClone
                 observer = new SpellObserver(network.Layers[0]);
                 observer.AddWords(new[] { "hello", "world", "network", "neural", "brain", "learning", 
                                          "intelligence", "artificial", "machine", "deep", "data",
-                                         "bonjour", "monde", "rÃ©seau", "cerveau", "apprentissage",
+                                         "bonjour", "monde", "réseau", "cerveau", "apprentissage",
                                          "tornerix", "ixsavik", "computer", "science", "code",
                                          "algorithm", "training", "epoch", "backpropagation", 
                                          "weights", "bias" });
 
                 UpdateNetworkStatus();
-                Log("âœ… RÃ©seau neuronal initialisÃ© avec succÃ¨s");
-                Log($"ðŸ“Š Topologie: {string.Join(" â†’ ", network.Layers.Select(l => l.Count))}");
+                Log("✅ Réseau neuronal initialisé avec succès");
+                Log($"📊 Topologie: {string.Join(" → ", network.Layers.Select(l => l.Count))}");
             }
             catch (Exception ex)
             {
-                Log("â\u009DŒ Erreur initialisation: " + ex.Message);
+                Log("❌ Erreur initialisation: " + ex.Message);
             }
         }
 
@@ -75,7 +75,7 @@ namespace NeuralClone
             // Synapses
             DrawSynapses();
 
-            Log($"ðŸ§\u00A0 Cerveau dessinÃ©: {neuronVisuals.Count} neurones visibles");
+            Log($"🧠 Cerveau dessiné: {neuronVisuals.Count} neurones visibles");
         }
 
         private void DrawHead()
@@ -263,7 +263,7 @@ namespace NeuralClone
 
             var centerLabel = new TextBlock
             {
-                Text = "MÃ‰MOIRE",
+                Text = "MÉMOIRE",
                 FontSize = 10,
                 Foreground = Brushes.White,
                 FontWeight = FontWeights.Bold
@@ -311,7 +311,7 @@ namespace NeuralClone
             // Titre
             var title = new TextBlock
             {
-                Text = "Ã‰volution de l'Erreur MSE",
+                Text = "Évolution de l'Erreur MSE",
                 FontSize = 12,
                 FontWeight = FontWeights.Bold,
                 Foreground = new SolidColorBrush(Color.FromRgb(121, 192, 255))
@@ -334,7 +334,7 @@ namespace NeuralClone
             Canvas.SetTop(labelY, 200);
             AnalyticsCanvas.Children.Add(labelY);
 
-            var labelX = new TextBlock { Text = "Ã‰poques", FontSize = 10, Foreground = new SolidColorBrush(Color.FromRgb(139, 148, 158)) };
+            var labelX = new TextBlock { Text = "Époques", FontSize = 10, Foreground = new SolidColorBrush(Color.FromRgb(139, 148, 158)) };
             Canvas.SetLeft(labelX, 300);
             Canvas.SetTop(labelX, 360);
             AnalyticsCanvas.Children.Add(labelX);
@@ -392,7 +392,7 @@ namespace NeuralClone
             // Afficher statistiques
             var statsText = new TextBlock
             {
-                Text = $"DerniÃ¨re erreur: {errorHistory.Last():F6}",
+                Text = $"Dernière erreur: {errorHistory.Last():F6}",
                 FontSize = 10,
                 Foreground = new SolidColorBrush(Color.FromRgb(139, 148, 158)),
                 Tag = "stats"
@@ -405,7 +405,7 @@ namespace NeuralClone
         private void OnRefreshAnalytics(object sender, RoutedEventArgs e)
         {
             UpdateAnalyticsChart();
-            Log("ðŸ”„ Analytics mis Ã\u00A0 jour");
+            Log("🔄 Analytics mis à jour");
         }
         #endregion
         #region Animations
@@ -452,9 +452,10 @@ namespace NeuralClone
 
             int activeCount = network.Layers.Sum(l => l.Count(n => n.Flags.HasFlag(NeuronFlags.Active)));
             int saturatedCount = network.Layers.Sum(l => l.Count(n => n.Flags.HasFlag(NeuronFlags.Saturated)));
+            int learningCount = network.Layers.Sum(l => l.Count(n => n.Flags.HasFlag(NeuronFlags.Learning)));
             
             status.AppendLine($"Actifs: {activeCount}");
-            status.AppendLine($"SaturÃ©s: {saturatedCount}");
+            status.AppendLine($"Saturés: {saturatedCount}");
 
             NetworkStatus.Text = status.ToString();
 
@@ -462,6 +463,7 @@ namespace NeuralClone
             int totalNeurons = network.Layers.Sum(l => l.Count);
             ActivityBar.Value = Math.Min(100, (activeCount / (double)totalNeurons) * 100);
             SaturationBar.Value = Math.Min(100, (saturatedCount / (double)totalNeurons) * 100);
+            LearningBar.Value = Math.Min(100, (learningCount / (double)totalNeurons) * 100);
         }
 
         private void AnimateActivation()
@@ -497,16 +499,16 @@ namespace NeuralClone
             string input = InputTextBox.Text.Trim();
             if (string.IsNullOrEmpty(input))
             {
-                Log("âš\u00A0ï¸\u008F Texte vide");
+                Log("⚠️ Texte vide");
                 return;
             }
 
-            Log($"ðŸ“\u009D EntrÃ©e: \"{input}\"");
+            Log($"📝 Entrée: \"{input}\"");
 
             // Traitement rÃ©el avec le rÃ©seau
             string corrected = observer.Correct(input);
             OutputTextBlock.Text = corrected;
-            Log($"âœ¨ CorrigÃ©: \"{corrected}\"");
+            Log($"✨ Corrigé: \"{corrected}\"");
 
             // Sauvegarder pour export
             batchResults.Add($"{input}|{corrected}");
@@ -525,7 +527,7 @@ namespace NeuralClone
 
         private void OnTrainClick(object sender, RoutedEventArgs e)
         {
-            Log("ðŸ“š EntraÃ®nement du rÃ©seau...");
+            Log("📚 Entraînement du réseau...");
             
             // DonnÃ©es XOR d'exemple
             var data = new[]
@@ -548,14 +550,14 @@ namespace NeuralClone
                 network.Train(trainingSet, 1); // 1 Ã©poque Ã  la fois
                 errorHistory.Add(network.LastError);
 
-                Log($"Ã‰poque {epoch + 1}/20 - Erreur: {network.LastError:F6}");
+                Log($"Époque {epoch + 1}/20 - Erreur: {network.LastError:F6}");
                 
                 // Animer
                 AnimateActivation();
             }
             
             UpdateAnalyticsChart();
-            Log("âœ… EntraÃ®nement terminÃ©!");
+            Log("✅ Entraînement terminé!");
             UpdateNetworkStatus();
         }
 
@@ -563,7 +565,7 @@ namespace NeuralClone
         {
             var openDialog = new OpenFileDialog
             {
-                Title = "SÃ©lectionner un fichier texte",
+                Title = "Sélectionner un fichier texte",
                 Filter = "Fichiers texte (*.txt)|*.txt|Tous les fichiers (*.*)|*.*"
             };
 
@@ -572,7 +574,7 @@ namespace NeuralClone
                 try
                 {
                     var lines = File.ReadAllLines(openDialog.FileName);
-                    Log($"ðŸ“¦ Batch processing: {lines.Length} lignes");
+                    Log($"📦 Batch processing: {lines.Length} lignes");
                     
                     batchResults.Clear();
                     foreach (var line in lines)
@@ -584,12 +586,12 @@ namespace NeuralClone
                         }
                     }
                     
-                    OutputTextBlock.Text = $"âœ… {lines.Length} lignes traitÃ©es";
-                    Log($"âœ… Batch terminÃ©: {batchResults.Count} rÃ©sultats");
+                    OutputTextBlock.Text = $"✅ {lines.Length} lignes traitées";
+                    Log($"✅ Batch terminé: {batchResults.Count} résultats");
                 }
                 catch (Exception ex)
                 {
-                    Log("â\u009DŒ Erreur batch: " + ex.Message);
+                    Log("❌ Erreur batch: " + ex.Message);
                 }
             }
         }
@@ -598,14 +600,14 @@ namespace NeuralClone
         {
             if (batchResults.Count == 0)
             {
-                Log("âš\u00A0ï¸\u008F Aucun rÃ©sultat Ã\u00A0 exporter");
-                MessageBox.Show("Aucun rÃ©sultat Ã\u00A0 exporter. Traitez d'abord du texte.", "Export", MessageBoxButton.OK, MessageBoxImage.Warning);
+                Log("⚠️ Aucun résultat à exporter");
+                MessageBox.Show("Aucun résultat à exporter. Traitez d'abord du texte.", "Export", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             var saveDialog = new SaveFileDialog
             {
-                Title = "Exporter les rÃ©sultats",
+                Title = "Exporter les résultats",
                 Filter = "Fichiers CSV (*.csv)|*.csv",
                 FileName = $"neural_results_{DateTime.Now:yyyyMMdd_HHmmss}.csv"
             };
@@ -614,15 +616,15 @@ namespace NeuralClone
             {
                 try
                 {
-                    var csv = new List<string> { "Original,CorrigÃ©" };
+                    var csv = new List<string> { "Original,Corrigé" };
                     csv.AddRange(batchResults.Select(r => r.Replace("|", ",")));
                     File.WriteAllLines(saveDialog.FileName, csv);
-                    Log($"ðŸ’¾ Export rÃ©ussi: {saveDialog.FileName}");
-                    MessageBox.Show($"RÃ©sultats exportÃ©s:\n{saveDialog.FileName}", "Export rÃ©ussi", MessageBoxButton.OK, MessageBoxImage.Information);
+                    Log($"💾 Export réussi: {saveDialog.FileName}");
+                    MessageBox.Show($"Résultats exportés:\n{saveDialog.FileName}", "Export réussi", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 catch (Exception ex)
                 {
-                    Log("â\u009DŒ Erreur export: " + ex.Message);
+                    Log("❌ Erreur export: " + ex.Message);
                 }
             }
         }
@@ -636,12 +638,14 @@ namespace NeuralClone
                 
                 if (layers.Length < 2)
                 {
-                    Log("â\u009DŒ Topologie invalide (min 2 couches)");
+                    Log("❌ Topologie invalide (min 2 couches)");
                     return;
                 }
 
                 // CrÃ©er nouveau rÃ©seau
                 network = new NeuralNetwork(layers, (float)LearningRateSlider.Value);
+                string activation = ((ComboBoxItem)ActivationComboBox.SelectedItem).Content.ToString();
+                network.Layers.ForEach(layer => layer.ForEach(n => n.SetActivationType(activation)));
                 observer = new SpellObserver(network.Layers[0]);
                 
                 UpdateNetworkStatus();
@@ -649,12 +653,12 @@ namespace NeuralClone
                 errorHistory.Clear();
                 UpdateAnalyticsChart();
                 
-                Log($"ðŸ”„ RÃ©seau reconstruit: {string.Join(" â†’ ", layers)}");
-                MessageBox.Show("RÃ©seau reconstruit avec succÃ¨s!", "SuccÃ¨s", MessageBoxButton.OK, MessageBoxImage.Information);
+                Log($"🔄 Réseau reconstruit: {string.Join(" → ", layers)}");
+                MessageBox.Show("Réseau reconstruit avec succès!", "Succès", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
-                Log("â\u009DŒ Erreur reconstruction: " + ex.Message);
+                Log("❌ Erreur reconstruction: " + ex.Message);
             }
         }
 
@@ -664,7 +668,7 @@ namespace NeuralClone
             {
                 network.LearningRate = (float)e.NewValue;
                 LearningRateLabel.Text = $"Taux: {e.NewValue:F3}";
-                Log($"ðŸ“ˆ Taux d'apprentissage: {e.NewValue:F3}");
+                Log($"📈 Taux d'apprentissage: {e.NewValue:F3}");
             }
         }
 
@@ -672,7 +676,7 @@ namespace NeuralClone
         {
             var saveDialog = new SaveFileDialog
             {
-                Title = "Sauvegarder le modÃ¨le",
+                Title = "Sauvegarder le modèle",
                 Filter = "Fichiers JSON (*.json)|*.json",
                 FileName = $"neural_model_{DateTime.Now:yyyyMMdd_HHmmss}.json"
             };
@@ -682,12 +686,12 @@ namespace NeuralClone
                 try
                 {
                     network.Save(saveDialog.FileName);
-                    Log($"ðŸ’¾ ModÃ¨le sauvegardÃ©: {saveDialog.FileName}");
-                    MessageBox.Show($"ModÃ¨le sauvegardÃ©:\n{saveDialog.FileName}", "Sauvegarde rÃ©ussie", MessageBoxButton.OK, MessageBoxImage.Information);
+                    Log($"💾 Modèle sauvegardé: {saveDialog.FileName}");
+                    MessageBox.Show($"Modèle sauvegardé:\n{saveDialog.FileName}", "Sauvegarde réussie", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 catch (Exception ex)
                 {
-                    Log("â\u009DŒ Erreur sauvegarde: " + ex.Message);
+                    Log("❌ Erreur sauvegarde: " + ex.Message);
                 }
             }
         }
@@ -696,7 +700,7 @@ namespace NeuralClone
         {
             var openDialog = new OpenFileDialog
             {
-                Title = "Charger un modÃ¨le",
+                Title = "Charger un modèle",
                 Filter = "Fichiers JSON (*.json)|*.json"
             };
 
@@ -711,13 +715,13 @@ namespace NeuralClone
                         observer = new SpellObserver(network.Layers[0]);
                         UpdateNetworkStatus();
                         DrawBrain();
-                        Log($"ðŸ“‚ ModÃ¨le chargÃ©: {openDialog.FileName}");
-                        MessageBox.Show("ModÃ¨le chargÃ© avec succÃ¨s!", "Chargement rÃ©ussi", MessageBoxButton.OK, MessageBoxImage.Information);
+                        Log($"📂 Modèle chargé: {openDialog.FileName}");
+                        MessageBox.Show("Modèle chargé avec succès!", "Chargement réussi", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                 }
                 catch (Exception ex)
                 {
-                    Log("â\u009DŒ Erreur chargement: " + ex.Message);
+                    Log("❌ Erreur chargement: " + ex.Message);
                 }
             }
         }
@@ -744,9 +748,9 @@ namespace NeuralClone
             if (lines.Length > 0)
             {
                 observer.AddWords(lines);
-                Log($"ðŸ“š {lines.Length} mots ajoutÃ©s au dictionnaire");
+                Log($"📚 {lines.Length} mots ajoutés au dictionnaire");
                 DictionaryTextBox.Clear();
-                MessageBox.Show($"{lines.Length} mots ajoutÃ©s au dictionnaire", "SuccÃ¨s", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show($"{lines.Length} mots ajoutés au dictionnaire", "Succès", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
 
@@ -763,12 +767,12 @@ namespace NeuralClone
                 try
                 {
                     observer.LoadLexicon(openDialog.FileName);
-                    Log($"ðŸ“¥ Dictionnaire importÃ©: {openDialog.FileName}");
-                    MessageBox.Show("Dictionnaire importÃ© avec succÃ¨s!", "Import rÃ©ussi", MessageBoxButton.OK, MessageBoxImage.Information);
+                    Log($"📥 Dictionnaire importé: {openDialog.FileName}");
+                    MessageBox.Show("Dictionnaire importé avec succès!", "Import réussi", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 catch (Exception ex)
                 {
-                    Log("â\u009DŒ Erreur import: " + ex.Message);
+                    Log("❌ Erreur import: " + ex.Message);
                 }
             }
         }
@@ -787,19 +791,19 @@ namespace NeuralClone
                 try
                 {
                     observer.SaveLexicon(saveDialog.FileName);
-                    Log($"ðŸ“¤ Dictionnaire exportÃ©: {saveDialog.FileName}");
-                    MessageBox.Show($"Dictionnaire exportÃ©:\n{saveDialog.FileName}", "Export rÃ©ussi", MessageBoxButton.OK, MessageBoxImage.Information);
+                    Log($"📤 Dictionnaire exporté: {saveDialog.FileName}");
+                    MessageBox.Show($"Dictionnaire exporté:\n{saveDialog.FileName}", "Export réussi", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 catch (Exception ex)
                 {
-                    Log("â\u009DŒ Erreur export: " + ex.Message);
+                    Log("❌ Erreur export: " + ex.Message);
                 }
             }
         }
 
         private void OnResetNetwork(object sender, RoutedEventArgs e)
         {
-            var result = MessageBox.Show("âš\u00A0ï¸\u008F Voulez-vous vraiment rÃ©initialiser le rÃ©seau?\n\nToutes les donnÃ©es d'entraÃ®nement seront perdues.", 
+            var result = MessageBox.Show("⚠️ Voulez-vous vraiment réinitialiser le réseau?\n\nToutes les données d'entraînement seront perdues.", 
                 "Confirmation", MessageBoxButton.YesNo, MessageBoxImage.Warning);
             
             if (result == MessageBoxResult.Yes)
@@ -809,8 +813,8 @@ namespace NeuralClone
                 batchResults.Clear();
                 UpdateAnalyticsChart();
                 DrawBrain();
-                Log("ðŸ”„ RÃ©seau rÃ©initialisÃ©");
-                MessageBox.Show("RÃ©seau rÃ©initialisÃ© avec succÃ¨s!", "RÃ©initialisation", MessageBoxButton.OK, MessageBoxImage.Information);
+                Log("🔄 Réseau réinitialisé");
+                MessageBox.Show("Réseau réinitialisé avec succès!", "Réinitialisation", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
 
