@@ -241,7 +241,7 @@ namespace NeuralClone
                     Canvas.SetTop(subNeuron, subY - 4);
                     BrainCanvas.Children.Add(subNeuron);
                     neuronVisuals.Add(subNeuron);
-                    neuronActivations[neuronIndex + 1] = random.NextDouble();
+                    neuronActivations[++neuronIndex] = random.NextDouble();
                 }
                 neuronIndex++;
             }
@@ -435,7 +435,8 @@ namespace NeuralClone
                 From = 1.0,
                 To = 0.3,
                 Duration = TimeSpan.FromMilliseconds(500),
-                AutoReverse = true
+                AutoReverse = true,
+                FillBehavior = System.Windows.Media.Animation.FillBehavior.Stop
             };
             neuron.BeginAnimation(UIElement.OpacityProperty, animation);
         }
@@ -511,7 +512,7 @@ namespace NeuralClone
             Log($"✨ Corrigé: \"{corrected}\"");
 
             // Sauvegarder pour export
-            batchResults.Add($"{input}|{corrected}");
+            batchResults.Add($"{CsvField(input)},{CsvField(corrected)}");
 
             // Animations
             for (int i = 0; i < 3; i++)
@@ -538,13 +539,14 @@ namespace NeuralClone
                 new { Inputs = new float[] { 1, 1 }, Expected = new float[] { 0 } }
             };
 
+            int inputSize = network.Layers[0][0].Weights.Length, outputSize = network.Layers.Last().Count;
             for (int epoch = 0; epoch < 20; epoch++)
             {
                 // CrÃ©er TrainingData Ã  partir des donnÃ©es
                 var trainingSet = data.Select(d => new TrainingData
                 {
-                    Inputs = d.Inputs.Concat(new float[18]).ToArray(), // Padding Ã  20
-                    ExpectedOutputs = d.Expected.Concat(new float[19]).ToArray() // Padding Ã  20
+                    Inputs = d.Inputs.Concat(new float[inputSize]).Take(inputSize).ToArray(), // Padding à la taille d'entrée
+                    ExpectedOutputs = d.Expected.Concat(new float[outputSize]).Take(outputSize).ToArray() // Padding à la taille de sortie
                 }).ToArray();
 
                 network.Train(trainingSet, 1); // 1 Ã©poque Ã  la fois
@@ -582,7 +584,7 @@ namespace NeuralClone
                         if (!string.IsNullOrWhiteSpace(line))
                         {
                             string corrected = observer.Correct(line.Trim());
-                            batchResults.Add($"{line.Trim()}|{corrected}");
+                            batchResults.Add($"{CsvField(line.Trim())},{CsvField(corrected)}");
                         }
                     }
                     
@@ -617,7 +619,7 @@ namespace NeuralClone
                 try
                 {
                     var csv = new List<string> { "Original,Corrigé" };
-                    csv.AddRange(batchResults.Select(r => r.Replace("|", ",")));
+                    csv.AddRange(batchResults);
                     File.WriteAllLines(saveDialog.FileName, csv);
                     Log($"💾 Export réussi: {saveDialog.FileName}");
                     MessageBox.Show($"Résultats exportés:\n{saveDialog.FileName}", "Export réussi", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -628,6 +630,8 @@ namespace NeuralClone
                 }
             }
         }
+
+        private static string CsvField(string value) => "\"" + value.Replace("\"", "\"\"") + "\"";
 
         private void OnRebuildNetwork(object sender, RoutedEventArgs e)
         {
@@ -646,7 +650,7 @@ namespace NeuralClone
                 network = new NeuralNetwork(layers, (float)LearningRateSlider.Value);
                 string activation = ((ComboBoxItem)ActivationComboBox.SelectedItem).Content.ToString();
                 network.Layers.ForEach(layer => layer.ForEach(n => n.SetActivationType(activation)));
-                observer = new SpellObserver(network.Layers[0]);
+                observer = new SpellObserver(network.Layers[0], observer);
                 
                 UpdateNetworkStatus();
                 DrawBrain();
@@ -712,7 +716,7 @@ namespace NeuralClone
                     if (loadedModel != null)
                     {
                         network = loadedModel;
-                        observer = new SpellObserver(network.Layers[0]);
+                        observer = new SpellObserver(network.Layers[0], observer);
                         UpdateNetworkStatus();
                         DrawBrain();
                         Log($"📂 Modèle chargé: {openDialog.FileName}");

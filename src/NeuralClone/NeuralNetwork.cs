@@ -20,6 +20,7 @@ namespace NeuralClone
         public float LearningRate { get; set; }
         public int Epochs { get; private set; }
         public float LastError { get; private set; }
+        private float[] lastInputs = Array.Empty<float>();
 
         public NeuralNetwork(int[] topology, float learningRate = 0.1f)
         {
@@ -44,6 +45,7 @@ namespace NeuralClone
         public float[] Forward(float[] inputs)
         {
             float[] current = inputs;
+            lastInputs = inputs;
             foreach (var layer in Layers)
             {
                 var outputs = new float[layer.Count];
@@ -81,7 +83,7 @@ namespace NeuralClone
 
             for (int l = 0; l < Layers.Count; l++)
             {
-                var prevOutputs = l == 0 ? new float[0] : GetLayerOutputs(l - 1);
+                var prevOutputs = l == 0 ? lastInputs : GetLayerOutputs(l - 1);
 
                 foreach (var neuron in Layers[l])
                 {
@@ -90,7 +92,7 @@ namespace NeuralClone
 
                     for (int i = 0; i < neuron.Weights.Length; i++)
                     {
-                        float prevOutput = l == 0 ? 0f : prevOutputs[i];
+                        float prevOutput = i < prevOutputs.Length ? prevOutputs[i] : 0f;
                         neuron.Weights[i] += LearningRate * neuron.Delta * prevOutput;
                     }
 

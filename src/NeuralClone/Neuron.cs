@@ -24,7 +24,8 @@ namespace NeuralClone
         public ActivationFunction Activate { get; set; } = Sigmoid;
         [JsonIgnore]
         public ActivationDerivative ActivateDerivative { get; set; } = SigmoidDerivative;
-        public string ActivationType { get; set; } = "sigmoid";
+        private string activationType = "sigmoid";
+        public string ActivationType { get => activationType; set => SetActivationType(value); }
     
 
         public NeuronFlags Flags { get; set; }
@@ -57,7 +58,7 @@ namespace NeuralClone
 
         public void SetActivationType(string type)
         {
-            ActivationType = type.ToLower();
+            activationType = type.ToLower();
             (Activate, ActivateDerivative) = type.ToLower() switch
             {
                 "relu" => ((ActivationFunction)ReLU, (ActivationDerivative)ReLUDerivative),

@@ -22,6 +22,8 @@ namespace NeuralClone
             };
         }
 
+        public SpellObserver(List<Neuron> layer, SpellObserver previous) : this(layer) => Lexicon.UnionWith(previous.Lexicon);
+
         public void AddWord(string word) => Lexicon.Add(word.ToLower());
         public void AddWords(string[] words) => Array.ForEach(words, w => Lexicon.Add(w.ToLower()));
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using Xunit;
 
 namespace NeuralClone.Tests
@@ -26,6 +27,7 @@ namespace NeuralClone.Tests
                 ExpectedOutputs = d.Expected.Concat(new float[19]).ToArray()
             }).ToArray();
 
+            var firstWeights = network.Layers[0][0].Weights.ToArray();
             var errors = new List<float>();
             for (int epoch = 0; epoch < 20; epoch++)
             {
@@ -35,6 +37,7 @@ namespace NeuralClone.Tests
 
             Assert.Equal(20, network.Epochs);
             Assert.True(errors.Last() < errors.First(), $"{errors.First()} -> {errors.Last()}");
+            Assert.NotEqual(firstWeights, network.Layers[0][0].Weights);
         }
 
         [Fact]
@@ -133,6 +136,8 @@ namespace NeuralClone.Tests
             neuron.SetActivationType(type);
 
             Assert.Equal(expected, neuron.Forward(new[] { -2f }), 4);
+            var copy = JsonSerializer.Deserialize<Neuron>(JsonSerializer.Serialize(neuron));
+            Assert.Equal(expected, copy.Forward(new[] { -2f }), 4);
         }
 
         [Fact]
