@@ -35,7 +35,7 @@ namespace NeuralClone
         {
             try
             {
-                // Topologie par dÃ©faut
+                // Topologie par défaut
                 network = new NeuralNetwork(new[] { 20, 64, 32, 20 }, 0.1f);
                 observer = new SpellObserver(network.Layers[0]);
                 observer.AddWords(new[] { "hello", "world", "network", "neural", "brain", "learning", 
@@ -63,7 +63,7 @@ namespace NeuralClone
             synapseVisuals.Clear();
             neuronActivations.Clear();
 
-            // TÃªte
+            // Tête
             DrawHead();
             
             // Cortex
@@ -375,7 +375,7 @@ namespace NeuralClone
             };
             AnalyticsCanvas.Children.Add(curve);
 
-            // Points de donnÃ©es
+            // Points de données
             foreach (var point in points)
             {
                 var dataPoint = new Ellipse
@@ -442,7 +442,7 @@ namespace NeuralClone
         }
         #endregion
 
-        #region Mise Ã  jour
+        #region Mise à jour
         private void UpdateNetworkStatus()
         {
             var status = new System.Text.StringBuilder();
@@ -460,7 +460,7 @@ namespace NeuralClone
 
             NetworkStatus.Text = status.ToString();
 
-            // Mise Ã  jour des barres de progression
+            // Mise à jour des barres de progression
             int totalNeurons = network.Layers.Sum(l => l.Count);
             ActivityBar.Value = Math.Min(100, (activeCount / (double)totalNeurons) * 100);
             SaturationBar.Value = Math.Min(100, (saturatedCount / (double)totalNeurons) * 100);
@@ -506,7 +506,7 @@ namespace NeuralClone
 
             Log($"📝 Entrée: \"{input}\"");
 
-            // Traitement rÃ©el avec le rÃ©seau
+            // Traitement réel avec le réseau
             string corrected = observer.Correct(input);
             OutputTextBlock.Text = corrected;
             Log($"✨ Corrigé: \"{corrected}\"");
@@ -530,7 +530,7 @@ namespace NeuralClone
         {
             Log("📚 Entraînement du réseau...");
             
-            // DonnÃ©es XOR d'exemple
+            // Données XOR d'exemple
             var data = new[]
             {
                 new { Inputs = new float[] { 0, 0 }, Expected = new float[] { 0 } },
@@ -542,14 +542,14 @@ namespace NeuralClone
             int inputSize = network.Layers[0][0].Weights.Length, outputSize = network.Layers.Last().Count;
             for (int epoch = 0; epoch < 20; epoch++)
             {
-                // CrÃ©er TrainingData Ã  partir des donnÃ©es
+                // Créer TrainingData à partir des données
                 var trainingSet = data.Select(d => new TrainingData
                 {
                     Inputs = d.Inputs.Concat(new float[inputSize]).Take(inputSize).ToArray(), // Padding à la taille d'entrée
                     ExpectedOutputs = d.Expected.Concat(new float[outputSize]).Take(outputSize).ToArray() // Padding à la taille de sortie
                 }).ToArray();
 
-                network.Train(trainingSet, 1); // 1 Ã©poque Ã  la fois
+                network.Train(trainingSet, 1); // 1 époque à la fois
                 errorHistory.Add(network.LastError);
 
                 Log($"Époque {epoch + 1}/20 - Erreur: {network.LastError:F6}");
@@ -646,7 +646,7 @@ namespace NeuralClone
                     return;
                 }
 
-                // CrÃ©er nouveau rÃ©seau
+                // Créer nouveau réseau
                 network = new NeuralNetwork(layers, (float)LearningRateSlider.Value);
                 string activation = ((ComboBoxItem)ActivationComboBox.SelectedItem).Content.ToString();
                 network.Layers.ForEach(layer => layer.ForEach(n => n.SetActivationType(activation)));
