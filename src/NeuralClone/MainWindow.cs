@@ -321,11 +321,11 @@ namespace NeuralClone
             AnalyticsCanvas.Children.Add(title);
 
             // Axes
-            var axisX = new Line { X1 = 50, Y1 = 50, X2 = 50, Y2 = 350, Stroke = new SolidColorBrush(Color.FromRgb(139, 148, 158)), StrokeThickness = 2 };
-            AnalyticsCanvas.Children.Add(axisX);
-
-            var axisY = new Line { X1 = 50, Y1 = 350, X2 = 600, Y2 = 350, Stroke = new SolidColorBrush(Color.FromRgb(139, 148, 158)), StrokeThickness = 2 };
+            var axisY = new Line { X1 = 50, Y1 = 50, X2 = 50, Y2 = 350, Stroke = new SolidColorBrush(Color.FromRgb(139, 148, 158)), StrokeThickness = 2 };
             AnalyticsCanvas.Children.Add(axisY);
+
+            var axisX = new Line { X1 = 50, Y1 = 350, X2 = 600, Y2 = 350, Stroke = new SolidColorBrush(Color.FromRgb(139, 148, 158)), StrokeThickness = 2 };
+            AnalyticsCanvas.Children.Add(axisX);
 
             // Labels axes
             var labelY = new TextBlock { Text = "Erreur", FontSize = 10, Foreground = new SolidColorBrush(Color.FromRgb(139, 148, 158)) };
