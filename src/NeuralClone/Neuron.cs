@@ -59,12 +59,12 @@ namespace NeuralClone
         public void SetActivationType(string type)
         {
             activationType = type.ToLower();
-            (Activate, ActivateDerivative) = type.ToLower() switch
+            (Activate, ActivateDerivative) = activationType switch
             {
                 "relu" => ((ActivationFunction)ReLU, (ActivationDerivative)ReLUDerivative),
-                "tanh" => ((ActivationFunction)Tanh, (ActivationDerivative)TanhDerivative),
-                "linear" => ((ActivationFunction)Linear, (ActivationDerivative)LinearDerivative),
-                _ => ((ActivationFunction)Sigmoid, (ActivationDerivative)SigmoidDerivative)
+                "tanh" => (Tanh, TanhDerivative),
+                "linear" => (Linear, LinearDerivative),
+                _ => (Sigmoid, SigmoidDerivative)
             };
         }
 
