@@ -1,8 +1,4 @@
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
 
 namespace NeuralClone
 {
