@@ -506,7 +506,7 @@ namespace NeuralClone
 
             Log($"📝 Entrée: \"{input}\"");
 
-            // Traitement réel avec le réseau
+            // Correction par le dictionnaire
             string corrected = observer.Correct(input);
             OutputTextBlock.Text = corrected;
             Log($"✨ Corrigé: \"{corrected}\"");
